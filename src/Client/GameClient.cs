@@ -217,7 +217,7 @@ public sealed class GameClient : IDisposable
                 // Snapshots are dropped until Enter has set up the map, tick and buffers.
                 if (Phase == ClientPhase.InWorld) OnSnapshot(Protocol.ReadSnapshot(data, _entityInfo));
                 break;
-            case PacketType.EventBuffer:
+            case PacketType.Events:
                 // _events is refilled on every packet, so handlers of SimEvents must copy it if
                 // they keep it.
                 Protocol.ReadEvents(data, _events);

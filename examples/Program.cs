@@ -29,9 +29,12 @@ transport.Connect(world.Host, world.Port);
 bool loggedIn = false, chatted = false;
 int walked = 0;
 var forward = (int _) => new InputCmd { MoveZ = 127 };
+var clock = System.Diagnostics.Stopwatch.StartNew();
 for (int frame = 0; frame < 600 && walked < 3 * Tick.Rate + 30; frame++)
 {
-    client.Update(Tick.Seconds, forward);
+    double dt = clock.Elapsed.TotalSeconds;
+    clock.Restart();
+    client.Update(dt, forward);
     if (client.Phase == ClientPhase.Login && !loggedIn) { loggedIn = true; client.LoginWithTicket(signIn.Value.Ticket); }
     if (client.Phase == ClientPhase.InWorld && ++walked == 3 * Tick.Rate && !chatted) { chatted = true; client.Chat("Hello from the example!"); }
     Thread.Sleep(TimeSpan.FromSeconds(Tick.Seconds));

@@ -105,7 +105,8 @@ public sealed class GameServer
     }
 
     public int ServerTick { get; private set; }
-    public int Online => _sessions.Values.Count(s => s.Account != null);
+    /// <summary>Logged-in connections, counted each tick so the account API's thread can read it.</summary>
+    public int Online { get; private set; }
     private IEnumerable<Session> Players => _sessions.Values.Where(s => s.InWorld);
 
     /// <summary>One tick: take what arrived, move everything, then send events and snapshots.</summary>
@@ -128,6 +129,7 @@ public sealed class GameServer
             _events.Clear();
         }
         foreach (var s in Players) SendSnapshot(s, tick);
+        Online = _sessions.Values.Count(s => s.Account != null);
     }
 
     private void Simulate(Session s, int tick)

@@ -128,7 +128,8 @@ public sealed class GameServer
             foreach (var s in Players) Send(s, Channel.ReliableOrdered);
             _events.Clear();
         }
-        foreach (var s in Players) SendSnapshot(s, tick);
+        var world = WorldEntities(tick);
+        foreach (var s in Players) SendSnapshot(s, tick, world);
         Online = _sessions.Values.Count(s => s.Account != null);
     }
 
@@ -207,7 +208,35 @@ public sealed class GameServer
         }
     }
 
-    private void SendSnapshot(Session s, int tick)
+    /// <summary>Every unit in the world as all snapshots of this tick carry it.</summary>
+    private List<SnapshotEntity> WorldEntities(int tick)
+    {
+        var entities = new List<SnapshotEntity>();
+        foreach (var p in Players)
+            entities.Add(new SnapshotEntity
+            {
+                Id = p.EntityId, Kind = EntityKind.Player, Faction = Faction.Player, Flags = p.Mover.Grounded ? EntityFlags.Grounded : 0,
+                Appearance = p.Character!.Appearance, Weapon = (ushort)(p.Character.State.Equipped.ContainsKey(EquipmentSlot.Weapon) ? 1 : 0),
+                Level = (byte)p.Character.Level, Position = p.Mover.Position, Velocity = p.Mover.Velocity, Yaw = p.Yaw,
+                Hp = p.Hp, MaxHp = MaxHp, Mana = p.Mana, MaxMana = MaxMana, Name = p.Character.Name,
+                ActionPhase = tick < p.RootEnd ? ActionPhase.Cast : ActionPhase.Idle, ActionAbility = p.Action,
+                ActionStartTick = p.ActionStart, ActionAim = p.ActionAim,
+            });
+        entities.Add(new SnapshotEntity
+        {
+            Id = NpcId, Kind = EntityKind.Npc, Faction = Faction.Neutral, Flags = EntityFlags.Npc | EntityFlags.Grounded,
+            Level = 10, Position = NpcAt, Hp = 500, MaxHp = 500, Name = "Mira",
+        });
+        entities.Add(new SnapshotEntity
+        {
+            Id = MonsterId, Kind = EntityKind.Monster, Faction = Faction.Monster, Archetype = 1, Level = 2,
+            Flags = _monster.Grounded ? EntityFlags.Grounded : 0, Position = _monster.Position, Velocity = _monster.Velocity,
+            Yaw = _monsterYaw, Hp = 80, MaxHp = 80, Name = "Boar",
+        });
+        return entities;
+    }
+
+    private void SendSnapshot(Session s, int tick, List<SnapshotEntity> world)
     {
         var c = s.Character!;
         var snap = new Snapshot
@@ -222,27 +251,7 @@ public sealed class GameServer
                 HealthPotions = c.State.Items.GetValueOrDefault("health_potion"), ManaPotions = c.State.Items.GetValueOrDefault("mana_potion"),
             },
         };
-        foreach (var p in Players)
-            snap.Entities.Add(new SnapshotEntity
-            {
-                Id = p.EntityId, Kind = EntityKind.Player, Faction = Faction.Player, Flags = p.Mover.Grounded ? EntityFlags.Grounded : 0,
-                Appearance = p.Character!.Appearance, Weapon = (ushort)(p.Character.State.Equipped.ContainsKey(EquipmentSlot.Weapon) ? 1 : 0),
-                Level = (byte)p.Character.Level, Position = p.Mover.Position, Velocity = p.Mover.Velocity, Yaw = p.Yaw,
-                Hp = p.Hp, MaxHp = MaxHp, Mana = p.Mana, MaxMana = MaxMana, Name = p.Character.Name,
-                ActionPhase = tick < p.RootEnd ? ActionPhase.Cast : ActionPhase.Idle, ActionAbility = p.Action,
-                ActionStartTick = p.ActionStart, ActionAim = p.ActionAim,
-            });
-        snap.Entities.Add(new SnapshotEntity
-        {
-            Id = NpcId, Kind = EntityKind.Npc, Faction = Faction.Neutral, Flags = EntityFlags.Npc | EntityFlags.Grounded,
-            Level = 10, Position = NpcAt, Hp = 500, MaxHp = 500, Name = "Mira",
-        });
-        snap.Entities.Add(new SnapshotEntity
-        {
-            Id = MonsterId, Kind = EntityKind.Monster, Faction = Faction.Monster, Archetype = 1, Level = 2,
-            Flags = _monster.Grounded ? EntityFlags.Grounded : 0, Position = _monster.Position, Velocity = _monster.Velocity,
-            Yaw = _monsterYaw, Hp = 80, MaxHp = 80, Name = "Boar",
-        });
+        snap.Entities.AddRange(world);
         foreach (var f in _projectiles) snap.Projectiles.Add(f.P);
 
         s.Sent.BeginTry();

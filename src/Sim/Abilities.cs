@@ -23,7 +23,6 @@ public enum ProjectileKind : byte
 public sealed class AbilityDef
 {
     public ushort Id { get; init; }
-    public string Name { get; init; } = "";
     public AbilityEffect Effect { get; init; }
     public float Range { get; init; }
     /// <summary>A basic attack: never roots the caster.</summary>
@@ -45,14 +44,14 @@ public static class AbilityDefs
 {
     private static readonly AbilityDef[] All =
     [
-        new() { Id = 1, Name = "Strike", Effect = AbilityEffect.Melee, Range = 2.5f, IsAttack = true, CooldownTicks = 20 },
-        new() { Id = 2, Name = "Firebolt", Effect = AbilityEffect.Projectile, Range = 20f, ManaCost = 8, CooldownTicks = 30,
-            Projectile = ProjectileKind.Bolt, ProjectileSpeed = 0.6f, ProjectileRadius = 0.3f },
-        new() { Id = 3, Name = "Blink", Effect = AbilityEffect.Blink, Range = 8f, ManaCost = 15, CooldownTicks = 120 },
-        new() { Id = 4, Name = "Charge", Effect = AbilityEffect.Dash, Range = 6f, ManaCost = 10, CooldownTicks = 90,
-            DashSpeed = 0.5f, StopOnHostile = true },
-        new() { Id = 5, Name = "Meteor", Effect = AbilityEffect.Area, Range = 15f, ManaCost = 25, CooldownTicks = 150, CastPointTicks = 15 },
-        new() { Id = 6, Name = "Mend", Effect = AbilityEffect.Heal, ManaCost = 20, CooldownTicks = 300, CastPointTicks = 10 },
+        new() { Id = 1, Effect = AbilityEffect.Melee, Range = 2.5f, IsAttack = true, CooldownTicks = 20 }, // Strike
+        new() { Id = 2, Effect = AbilityEffect.Projectile, Range = 20f, ManaCost = 8, CooldownTicks = 30,
+            Projectile = ProjectileKind.Bolt, ProjectileSpeed = 0.6f, ProjectileRadius = 0.3f }, // Firebolt
+        new() { Id = 3, Effect = AbilityEffect.Blink, Range = 8f, ManaCost = 15, CooldownTicks = 120 }, // Blink
+        new() { Id = 4, Effect = AbilityEffect.Dash, Range = 6f, ManaCost = 10, CooldownTicks = 90,
+            DashSpeed = 0.5f, StopOnHostile = true }, // Charge
+        new() { Id = 5, Effect = AbilityEffect.Area, Range = 15f, ManaCost = 25, CooldownTicks = 150, CastPointTicks = 15 }, // Meteor
+        new() { Id = 6, Effect = AbilityEffect.Heal, ManaCost = 20, CooldownTicks = 300, CastPointTicks = 10 }, // Mend
     ];
 
     /// <summary>The six abilities a player starts with, slot 0 the basic attack.</summary>

@@ -113,12 +113,10 @@ public sealed class LoopbackHub
                 else queue[keep++] = queue[i];
             queue.RemoveRange(keep, queue.Count - keep);
         }
-        // Sorting runs outside the lock on the caller's own list. List.Sort is unstable, so
-        // packets with equal DeliverAt may swap.
-        if (ready.Count > 1) ready.Sort(ByDelivery);
+        // Sorting runs outside the lock on the caller's own list. OrderBy is stable, so packets
+        // with equal DeliverAt keep their queue order.
+        if (ready.Count > 1) { var sorted = ready.OrderBy(p => p.DeliverAt).ToArray(); ready.Clear(); ready.AddRange(sorted); }
     }
-
-    private static readonly Comparison<Packet> ByDelivery = (a, b) => a.DeliverAt.CompareTo(b.DeliverAt);
 
     internal readonly struct Packet
     {
@@ -175,10 +173,11 @@ public sealed class LoopbackServer : IServerTransport
 
     public void Send(int connection, ReadOnlySpan<byte> data, Channel channel)
     {
-        List<LoopbackHub.Packet>? queue;
-        lock (_hub.Lock) _hub.ToClient.TryGetValue(connection, out queue);
-        // Sends to an unknown or removed connection are silently dropped.
-        if (queue is not null) _hub.Enqueue(queue, connection, data, channel, toServer: false);
+        // Sends to an unknown or removed connection are silently dropped. The check and the
+        // enqueue share the hub's lock, so a send cannot slip in behind a disconnect.
+        lock (_hub.Lock)
+            if (_hub.Clients.ContainsKey(connection) && _hub.ToClient.TryGetValue(connection, out var queue))
+                _hub.Enqueue(queue, connection, data, channel, toServer: false);
     }
 
     public void Disconnect(int connection) => _hub.Disconnect(connection, "Kicked");
@@ -226,8 +225,8 @@ public sealed class LoopbackClient : IClientTransport
         if (_connected && !_connectedRaised) { _connectedRaised = true; Connected?.Invoke(); }
 
         List<LoopbackHub.Packet>? queue;
-        // Once disconnected, the queue may still exist but stops receiving packets, because the
-        // server only enqueues while the queue is present.
+        // Once disconnected, the queue still hands over what was sent before the removal, but
+        // gets nothing new, because the server only enqueues while the hub holds this client.
         lock (_hub.Lock) _hub.ToClient.TryGetValue(_id, out queue);
         if (queue is not null)
         {

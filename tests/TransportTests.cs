@@ -76,5 +76,19 @@ public class TransportTests
         Assert.Equal(5, got.Count);
         Assert.Equal(400, client.RoundTripMs);
         Pump(hub.Server, client, () => got.Count == 6);
+
+        // Under jitter, reliable-ordered arrives in the order sent, also when the packets fall due
+        // in one poll; what is sent after the server drops the connection never arrives.
+        var down = new List<byte>();
+        client.Received += (_, data) => down.Add(data[0]);
+        hub.Conditions = new LinkConditions { LatencyMs = 30, JitterMs = 10 };
+        for (byte i = 0; i < 40; i++) hub.Server.Send(1, [i], Channel.ReliableOrdered);
+        hub.Server.Disconnect(1);
+        hub.Server.Send(1, [99], Channel.ReliableOrdered);
+        Thread.Sleep(60);
+        Pump(hub.Server, client, () => !client.IsConnected && down.Count >= 40);
+        Thread.Sleep(60);
+        client.Poll();
+        Assert.Equal(Enumerable.Range(0, 40).Select(i => (byte)i), down);
     }
 }

@@ -9,6 +9,7 @@ using Cross_platform.Shared.Enums;
 using Cross_platform.Shared.Packets;
 using Cross_platform.Sim.Abilities;
 using Cross_platform.Sim.Combat;
+using Cross_platform.Sim.Content;
 using Cross_platform.Sim.Core;
 using Cross_platform.Sim.Movement;
 using Cross_platform.Sim.World;
@@ -59,6 +60,8 @@ public sealed class GameServer
         public Vector3 ActionAim;
         public readonly Dictionary<uint, InputCmd> Inputs = new();
         public uint NewestInput;
+        /// <summary>The newest tick of the latest inputs packet, less the server tick when it arrived.</summary>
+        public sbyte InputLead;
         public readonly EntityInfoSent Sent = new();
         public Trade? Trade;
     }
@@ -84,6 +87,8 @@ public sealed class GameServer
     private readonly List<(SnapshotProjectile P, float Speed, int Expire)> _projectiles = new();
     private readonly List<SimEvent> _events = new();
     private readonly List<InputCmd> _inputs = new();
+    /// <summary>The units as the last snapshots showed them, which bodies are pushed out of, as on the client.</summary>
+    private List<SnapshotEntity> _shown = new();
     private List<int> _kicked = new();
     private MoverState _monster;
     private DashState _monsterDash;
@@ -128,8 +133,8 @@ public sealed class GameServer
             foreach (var s in Players) Send(s, Channel.ReliableOrdered);
             _events.Clear();
         }
-        var world = WorldEntities(tick);
-        foreach (var s in Players) SendSnapshot(s, tick, world);
+        _shown = WorldEntities(tick);
+        foreach (var s in Players) SendSnapshot(s, tick, _shown);
         Online = _sessions.Values.Count(s => s.Account != null);
     }
 
@@ -147,8 +152,31 @@ public sealed class GameServer
             && SimWorld.BodiesOverlapVertically(s.Mover.Position, _monster.Position)
             && SimWorld.HorizontalDistance(s.Mover.Position, _monster.Position) <= 1.1f)
             Displacement.End(ref s.Mover, ref s.Dash);
+        if (!s.Dash.Active) PushOutOfBodies(s);
         if (cmd.Move != Vector2.Zero) s.Yaw = MathF.Atan2(cmd.Move.X, cmd.Move.Y);
         s.Mana = MathF.Min(MaxMana, s.Mana + 0.5f);
+    }
+
+    /// <summary>
+    /// Separates the body from the other units of the last snapshot by the rule of
+    /// GameClient.PushOutOfBodies, so the prediction matches. The stand-in shows only living
+    /// players, NPCs and monsters.
+    /// </summary>
+    private void PushOutOfBodies(Session s)
+    {
+        int self = _shown.FindIndex(e => e.Id == s.EntityId);
+        if (self < 0) return;
+        float radius = Archetypes.BodyRadius(_shown[self].Archetype), weight = UnitCollision.WeightOf(_shown[self].Kind, s.Mover.Velocity);
+        bool inSafe = _map.Zones.IsIn(s.Mover.Position, ZoneKind.Safe);
+        foreach (var o in _shown)
+        {
+            // Players never push each other in or out of a safe zone.
+            if (o.Id == s.EntityId || (o.Kind == EntityKind.Player && (inSafe || _map.Zones.IsIn(o.Position, ZoneKind.Safe)))) continue;
+            if (UnitCollision.Separate(s.Mover.Position, radius, weight, s.EntityId, o.Position, Archetypes.BodyRadius(o.Archetype),
+                    UnitCollision.WeightOf(o.Kind, o.Velocity), o.Id, out var mine, out _)
+                && KinematicMover.IsFree(s.Mover.Position + mine, _tuning, _world, 0.02f))
+                s.Mover.Position += mine;
+        }
     }
 
     private void Cast(Session s, InputCmd cmd, int tick)
@@ -242,7 +270,7 @@ public sealed class GameServer
         var snap = new Snapshot
         {
             ServerTick = tick, AckInputTick = s.NewestInput,
-            InputLead = (sbyte)Math.Clamp((long)s.NewestInput - tick, sbyte.MinValue, sbyte.MaxValue),
+            InputLead = s.InputLead,
             Owner = new OwnerState
             {
                 EntityId = s.EntityId, Mover = s.Mover, Dash = s.Dash, CooldownReadyTick = (int[])s.Cooldowns.Clone(),
@@ -300,6 +328,7 @@ public sealed class GameServer
                     if (cmd.Tick > ServerTick) s.Inputs[cmd.Tick] = cmd;
                     s.NewestInput = Math.Max(s.NewestInput, cmd.Tick);
                 }
+                if (_inputs.Count > 0) s.InputLead = (sbyte)Math.Clamp(_inputs.Max(c => (long)c.Tick) - ServerTick, sbyte.MinValue, sbyte.MaxValue);
                 break;
             case PacketType.Chat:
                 On<CtsChatMessagePacket>(data, p =>

@@ -110,6 +110,21 @@ public class GameClientTests
         Assert.InRange(c.Predicted.Position.Z - start.Z, 9f, 11f);
         Assert.Equal(c.Predicted.Position, c.Owner!.Value.Mover.Position);
         Assert.InRange(Vector3.Distance(c.LocalRenderPosition, c.Predicted.Position), 0f, 0.2f);
+
+        // Walking into the NPC and standing: the server pushes the bodies apart as the client does.
+        var toNpc = Vector3.Normalize(GameServer.NpcAt - c.Predicted.Position) * 127;
+        _input = new InputCmd { MoveX = (sbyte)toNpc.X, MoveZ = (sbyte)toNpc.Z };
+        Run(100);
+        _input = new InputCmd();
+        Run(10);
+        Assert.Equal(0, c.Corrections);
+        Assert.Equal(c.Predicted.Position, c.Owner!.Value.Mover.Position);
+        Assert.True(Vector3.Distance(GameServer.NpcAt, c.Predicted.Position) > 0.9f);
+
+        // A client driven far ahead resyncs, then keeps to the server's clock.
+        for (int i = 0; i < 5; i++) c.Update(1.0, _ => _input);
+        Run(120);
+        Assert.InRange(c.Resyncs, 1, 2);
     }
 
     [Fact]

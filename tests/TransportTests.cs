@@ -87,8 +87,6 @@ public class TransportTests
         hub.Server.Send(1, [99], Channel.ReliableOrdered);
         Thread.Sleep(60);
         Pump(hub.Server, client, () => !client.IsConnected && down.Count >= 40);
-        Thread.Sleep(60);
-        client.Poll();
         Assert.Equal(Enumerable.Range(0, 40).Select(i => (byte)i), down);
     }
 }

@@ -166,9 +166,15 @@ public sealed class LoopbackServer : IServerTransport
 
         _hub.Drain(_hub.ToServer, _ready);
         foreach (var p in _ready) Received?.Invoke(p.Conn, p.Data);
-        // Disconnects are raised after this poll's packets, so data from a departing client is
-        // still delivered first.
-        foreach (var (id, reason) in _disconnects) Disconnected?.Invoke(id, reason);
+        // Disconnects are raised after this poll's packets, and one whose packets are not yet due
+        // waits for a later poll, so data from a departing client is still delivered first.
+        foreach (var (id, reason) in _disconnects)
+        {
+            bool underWay;
+            lock (_hub.Lock)
+                if (underWay = _hub.ToServer.Exists(p => p.Conn == id)) _hub.PendingDisconnects.Enqueue((id, reason));
+            if (!underWay) Disconnected?.Invoke(id, reason);
+        }
     }
 
     public void Send(int connection, ReadOnlySpan<byte> data, Channel channel)
@@ -233,7 +239,10 @@ public sealed class LoopbackClient : IClientTransport
             _hub.Drain(queue, _ready);
             foreach (var p in _ready) Received?.Invoke(0, p.Data);
         }
-        if (_disconnectReason is not null && !_disconnectRaised)
+        // Disconnected waits until what was sent before the removal has been handed over.
+        bool underWay;
+        lock (_hub.Lock) underWay = queue is { Count: > 0 };
+        if (_disconnectReason is not null && !_disconnectRaised && !underWay)
         {
             _disconnectRaised = true;
             Disconnected?.Invoke(_disconnectReason);

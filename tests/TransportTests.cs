@@ -88,5 +88,22 @@ public class TransportTests
         Thread.Sleep(60);
         Pump(hub.Server, client, () => !client.IsConnected && down.Count >= 40);
         Assert.Equal(Enumerable.Range(0, 40).Select(i => (byte)i), down);
+
+        // Packets still under way when a client leaves arrive before Disconnected, at both ends.
+        var serverSide = new List<string>();
+        var clientSide = new List<string>();
+        var other = hub.CreateClient();
+        hub.Server.Received += (id, data) => { if (id == 2) serverSide.Add("got " + data[0]); };
+        hub.Server.Disconnected += (id, _) => serverSide.Add("lost " + id);
+        other.Received += (_, data) => clientSide.Add("got " + data[0]);
+        other.Disconnected += _ => clientSide.Add("lost");
+        other.Connect();
+        Pump(hub.Server, other, () => other.IsConnected);
+        other.Send([7], Channel.ReliableOrdered);
+        hub.Server.Send(2, [8], Channel.ReliableOrdered);
+        other.Disconnect();
+        Pump(hub.Server, other, () => serverSide.Count == 2 && clientSide.Count == 2);
+        Assert.Equal(new[] { "got 7", "lost 2" }, serverSide);
+        Assert.Equal(new[] { "got 8", "lost" }, clientSide);
     }
 }

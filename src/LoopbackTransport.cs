@@ -239,11 +239,10 @@ public sealed class LoopbackClient : IClientTransport
             _hub.Drain(queue, _ready);
             foreach (var p in _ready) Received?.Invoke(0, p.Data);
         }
-        // Disconnected waits until what was sent before the removal has been handed over.
-        bool underWay;
-        lock (_hub.Lock) underWay = queue is { Count: > 0 };
-        if (_disconnectReason is not null && !_disconnectRaised && !underWay)
+        if (_disconnectReason is not null && !_disconnectRaised)
         {
+            // Disconnected waits until what was sent before the removal has been handed over.
+            lock (_hub.Lock) if (queue is { Count: > 0 }) return;
             _disconnectRaised = true;
             Disconnected?.Invoke(_disconnectReason);
         }

@@ -32,7 +32,7 @@ public static class Protocol
     private const float PosScale = 64f;
     private const float VelScale = 256f;
     private const float DirScale = 8192f;
-    private const int StatusSlots = 7;
+    internal const int StatusSlots = 7;
 
     /// <summary>
     /// An empty datagram peeks as type 0.

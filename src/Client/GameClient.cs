@@ -228,7 +228,7 @@ public sealed class GameClient : IDisposable
                     ?? "You were disconnected by the server.";
                 break;
             case PacketType.Pong:
-                double t0 = Protocol.ReadPong(data).Item1;
+                double t0 = Protocol.ReadPong(data).T;
                 // The ping carries the client's own clock time and the pong echoes it, so RTT
                 // needs no agreement between clocks.
                 RoundTripMs = (int)((_clock.Elapsed.TotalSeconds - t0) * 1000.0);
@@ -451,8 +451,8 @@ public sealed class GameClient : IDisposable
         if (_clock.Elapsed.TotalSeconds - _lastPing > 0.5)
         {
             _lastPing = _clock.Elapsed.TotalSeconds;
-            var pong = Protocol.WritePing(_writer, _lastPing);
-            _transport.Send(pong.Buffer.AsSpan(0, pong.Length), Channel.Unreliable);
+            var ping = Protocol.WritePing(_writer, _lastPing);
+            _transport.Send(ping.Buffer.AsSpan(0, ping.Length), Channel.Unreliable);
         }
         if (NetLog && _clock.Elapsed.TotalSeconds - _lastNetLog > 1.0)
         {
@@ -506,9 +506,9 @@ public sealed class GameClient : IDisposable
 
         // Send everything we can still lose.
         _sendList.Clear();
-        // Sends the inputs of the last 4 ticks each time, so one lost unreliable packet does not
-        // lose an input; the lower bound stays at tick 0 at most.
-        for (int t = Math.Max(tick - 4 + 1, 0); t <= tick; t++)
+        // Sends the inputs of the last InputRedundancy ticks each time, so one lost unreliable
+        // packet does not lose an input; the lower bound stays at tick 0 at most.
+        for (int t = Math.Max(tick - Protocol.InputRedundancy + 1, 0); t <= tick; t++)
             if (_ring[t % RingSize].Tick == t) _sendList.Add(_ring[t % RingSize].Cmd);
         var buf = Protocol.WriteInputs(_writer, _sendList);
         _transport.Send(buf.Buffer.AsSpan(0, buf.Length), Channel.Unreliable);
@@ -545,7 +545,7 @@ public sealed class GameClient : IDisposable
         if (owner is { } ow)
         {
             speedScale = ow.BaseSpeedScale;
-            if (ow.StatusUntil is { Length: 7 } su && ow.StatusValue is { Length: 7 } sv)
+            if (ow.StatusUntil is { Length: Protocol.StatusSlots } su && ow.StatusValue is { Length: Protocol.StatusSlots } sv)
             {
                 rooted |= Cross_platform.Sim.Core.Statuses.Immobile(su, tick);
                 speedScale *= Cross_platform.Sim.Core.Statuses.SpeedFactor(su, sv, tick);
@@ -618,14 +618,14 @@ public sealed class GameClient : IDisposable
 
     private bool Immobilized(int tick)
     {
-        if (Latest?.Owner is { } o && o.StatusUntil is { Length: 7 } su)
+        if (Latest?.Owner is { } o && o.StatusUntil is { Length: Protocol.StatusSlots } su)
             return Cross_platform.Sim.Core.Statuses.Immobile(su, tick);
         return false;
     }
 
     private bool Stunned(int tick)
     {
-        if (Latest?.Owner is { } o && o.StatusUntil is { Length: 7 } su)
+        if (Latest?.Owner is { } o && o.StatusUntil is { Length: Protocol.StatusSlots } su)
             return Cross_platform.Sim.Core.Statuses.Stunned(su, tick);
         return false;
     }
@@ -800,7 +800,7 @@ public sealed class GameClient : IDisposable
     private int _resyncHoldUntil;
     private readonly List<Snapshot> _buffer = [];
     private readonly EntityInfoCache _entityInfo = new();
-    private readonly List<InputCmd> _sendList = new(4);
+    private readonly List<InputCmd> _sendList = new(Protocol.InputRedundancy);
     /// <summary>Per-slot earliest tick the next move-cast may be predicted, reserved
     /// when one is queued; the server's cooldowns from the last snapshot stay the
     /// true gate.</summary>

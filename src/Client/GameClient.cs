@@ -34,7 +34,7 @@ public sealed class GameClient : IDisposable
     /// <summary>
     /// Falls back to the default player kit until the server sends a six-ability list.
     /// </summary>
-    public ushort[] LocalKit => Latest?.Owner is { Abilities: { Length: 6 } k } ? k : Cross_platform.Sim.Abilities.AbilityDefs.PlayerKit;
+    public ushort[] LocalKit => Latest?.Owner is { Abilities: { Length: 6 } k } ? k : AbilityDefs.PlayerKit;
     public int Corrections { get; private set; }
     public float LastCorrectionDistance { get; private set; }
 
@@ -419,10 +419,10 @@ public sealed class GameClient : IDisposable
         // Take the root window from the snapshot while the server is casting a
         // non-attack ability; otherwise cut a predicted window short at the server tick.
         if (FindLocal(s) is not { } self) return;
-        var def = Cross_platform.Sim.Abilities.AbilityDefs.Get(self.ActionAbility);
+        var def = AbilityDefs.Get(self.ActionAbility);
         // While the server shows a non-attack cast, its start tick and cast point set the root
         // window; this replaces any local guess.
-        if (self.ActionPhase == Cross_platform.Sim.Core.ActionPhase.Cast && def is { IsAttack: false })
+        if (self.ActionPhase == ActionPhase.Cast && def is { IsAttack: false })
         {
             _rootStart = self.ActionStartTick;
             _rootEnd = self.ActionStartTick + def.CastPointTicks;
@@ -523,7 +523,7 @@ public sealed class GameClient : IDisposable
     {
         if (blink)
         {
-            var blinkDef = Cross_platform.Sim.Abilities.AbilityDefs.Get(LocalKit[cmd.CastSlot]);
+            var blinkDef = AbilityDefs.Get(LocalKit[cmd.CastSlot]);
             var aim = SimWorld.ClampPointAim(Collision!, s.Position, cmd.AimPoint, blinkDef.Range);
             if (SimWorld.FindBlinkLanding(Collision!, Tuning, s.Position, aim, out var landing))
             {
@@ -534,7 +534,7 @@ public sealed class GameClient : IDisposable
         }
         if (dashAbility != 0 && !dash.Active)
         {
-            var def = Cross_platform.Sim.Abilities.AbilityDefs.Get(dashAbility);
+            var def = AbilityDefs.Get(dashAbility);
             if (def != null && Displacement.Begin(def, s.Position, cmd.AimPoint, cmd.Move,
                 LocalYaw(), tick, Collision!, Tuning, out var started))
                 dash = started;
@@ -547,8 +547,8 @@ public sealed class GameClient : IDisposable
             speedScale = ow.BaseSpeedScale;
             if (ow.StatusUntil is { Length: Protocol.StatusSlots } su && ow.StatusValue is { Length: Protocol.StatusSlots } sv)
             {
-                rooted |= Cross_platform.Sim.Core.Statuses.Immobile(su, tick);
-                speedScale *= Cross_platform.Sim.Core.Statuses.SpeedFactor(su, sv, tick);
+                rooted |= Statuses.Immobile(su, tick);
+                speedScale *= Statuses.SpeedFactor(su, sv, tick);
             }
         }
         bool wasDashing = dash.Active;
@@ -572,7 +572,7 @@ public sealed class GameClient : IDisposable
         if (Latest == null || Map == null || Collision == null) return;
         if (FindLocal(Latest) is not { } self) return;
         float radius = Cross_platform.Sim.Content.Archetypes.BodyRadius(self.Archetype);
-        float weight = Cross_platform.Sim.Movement.UnitCollision.WeightOf(self.Kind, s.Velocity);
+        float weight = UnitCollision.WeightOf(self.Kind, s.Velocity);
         bool inSafe = Map.Zones.IsIn(s.Position, ZoneKind.Safe);
         foreach (var other in Latest.Entities)
         {
@@ -582,16 +582,16 @@ public sealed class GameClient : IDisposable
             if (!exempt && other.Kind == EntityKind.Player
                 && (inSafe || Map.Zones.IsIn(other.Position, ZoneKind.Safe))) exempt = true;
             if (exempt) continue;
-            if (Cross_platform.Sim.Movement.UnitCollision.Separate(
+            if (UnitCollision.Separate(
                     s.Position, radius, weight, LocalId,
                     other.Position, Cross_platform.Sim.Content.Archetypes.BodyRadius(other.Archetype),
-                    Cross_platform.Sim.Movement.UnitCollision.WeightOf(other.Kind, other.Velocity), other.Id,
+                    UnitCollision.WeightOf(other.Kind, other.Velocity), other.Id,
                     out var mine, out _))
             {
                 var next = s.Position + mine;
                 // A push that would place the body inside level geometry is dropped, so separation
                 // never moves the body into a wall.
-                if (Cross_platform.Sim.Movement.KinematicMover.IsFree(next, Tuning, Collision, 0.02f))
+                if (KinematicMover.IsFree(next, Tuning, Collision, 0.02f))
                     s.Position = next;
             }
         }
@@ -619,14 +619,14 @@ public sealed class GameClient : IDisposable
     private bool Immobilized(int tick)
     {
         if (Latest?.Owner is { } o && o.StatusUntil is { Length: Protocol.StatusSlots } su)
-            return Cross_platform.Sim.Core.Statuses.Immobile(su, tick);
+            return Statuses.Immobile(su, tick);
         return false;
     }
 
     private bool Stunned(int tick)
     {
         if (Latest?.Owner is { } o && o.StatusUntil is { Length: Protocol.StatusSlots } su)
-            return Cross_platform.Sim.Core.Statuses.Stunned(su, tick);
+            return Statuses.Stunned(su, tick);
         return false;
     }
 
@@ -634,7 +634,7 @@ public sealed class GameClient : IDisposable
     {
         // Slots 6 and above mean no cast; the kit has exactly six abilities.
         if (cmd.CastSlot >= 6 || Latest?.Owner is not { } owner) return;
-        var def = Cross_platform.Sim.Abilities.AbilityDefs.Get(LocalKit[cmd.CastSlot]);
+        var def = AbilityDefs.Get(LocalKit[cmd.CastSlot]);
         if (def == null || def.IsAttack || def.CastPointTicks == 0) return;
         // A cooldown array shorter than the slot index is treated as having no cooldown for that
         // slot.
@@ -647,7 +647,7 @@ public sealed class GameClient : IDisposable
     private bool WillMoveCast(int tick, InputCmd cmd, AbilityEffect effect, AbilityEffect alt = AbilityEffect.None)
     {
         if (cmd.CastSlot >= 6 || Latest?.Owner is not { } owner) return false;
-        var def = Cross_platform.Sim.Abilities.AbilityDefs.Get(LocalKit[cmd.CastSlot]);
+        var def = AbilityDefs.Get(LocalKit[cmd.CastSlot]);
         // Only instant casts (CastPointTicks 0) with the requested effect move the body; casts
         // with a cast point root through PredictCast instead.
         if (def == null || def.CastPointTicks != 0 || (def.Effect != effect
@@ -790,7 +790,7 @@ public sealed class GameClient : IDisposable
 
     private readonly Frame[] _ring = new Frame[RingSize];
     private int _rootStart = int.MinValue, _rootEnd = int.MinValue;
-    public List<Cross_platform.Shared.Packets.PartyMemberDto> PartyRoster { get; private set; } = [];
+    public List<PartyMemberDto> PartyRoster { get; private set; } = [];
     private MoverState _predicted, _previous;
     private DashState _predDash;
     private Vector3 _errorOffset;

@@ -140,8 +140,7 @@ public static class Protocol
         w.U32(s.AckInputTick);
         w.I8(s.InputLead);
 
-        bool hasOwner = s.Owner is not null;
-        w.Bool(hasOwner);
+        w.Bool(s.Owner is not null);
         if (s.Owner is { } o)
         {
             w.U32(o.EntityId);
@@ -170,8 +169,8 @@ public static class Protocol
             w.I32(o.XpToNext);
             w.I32(o.Gold);
             // Potion counts are clamped to one byte each, so counts above 255 arrive as 255.
-            w.U8((byte)System.Math.Clamp(o.HealthPotions, 0, 255));
-            w.U8((byte)System.Math.Clamp(o.ManaPotions, 0, 255));
+            w.U8((byte)Math.Clamp(o.HealthPotions, 0, 255));
+            w.U8((byte)Math.Clamp(o.ManaPotions, 0, 255));
             w.I32(o.PotionReadyTick);
         }
 
@@ -237,7 +236,7 @@ public static class Protocol
             w.QVec3(p.Direction, DirScale);
             // Radius reuses VelScale as fixed point, clamped to 0..65535; for example 0.5 becomes
             // 128.
-            w.U16((ushort)System.Math.Clamp(System.MathF.Round(p.Radius * VelScale),
+            w.U16((ushort)Math.Clamp(MathF.Round(p.Radius * VelScale),
                 0f, 65535f));
             // 0 = airborne.
             w.VarU(p.DetonateTick == 0 ? 0 : Zig(s.ServerTick - p.DetonateTick) + 1);
@@ -355,25 +354,25 @@ public static class Protocol
 
     /// <summary>A stat's wire form: non-negative whole units, rounded up.</summary>
     private static uint Whole(float v) =>
-        v <= 0 || float.IsNaN(v) ? 0 : v >= uint.MaxValue ? uint.MaxValue : (uint)System.MathF.Ceiling(v);
+        v <= 0 || float.IsNaN(v) ? 0 : v >= uint.MaxValue ? uint.MaxValue : (uint)MathF.Ceiling(v);
 
     /// <summary>Yaw in radians → 16 bits over one full turn. ~0.0055° resolution.</summary>
     private static ushort YawToU16(float yaw)
     {
-        float tau = System.MathF.PI * 2;
+        float tau = MathF.PI * 2;
         float t = yaw / tau;
         // Wraps any angle into one turn first, so negative or multi-turn yaws encode the same as
         // their equivalent.
-        t -= System.MathF.Floor(t);
+        t -= MathF.Floor(t);
         // Masking maps a round-up to 65536 back to 0.
-        return (ushort)((int)System.MathF.Round(t * 65536) & 0xFFFF);
+        return (ushort)((int)MathF.Round(t * 65536) & 0xFFFF);
     }
 
     private static float U16ToYaw(ushort v)
     {
-        float yaw = v / 65536f * (System.MathF.PI * 2);
+        float yaw = v / 65536f * (MathF.PI * 2);
         // Decoded yaw is folded into the range -π to π.
-        return yaw > System.MathF.PI ? yaw - System.MathF.PI * 2 : yaw;
+        return yaw > MathF.PI ? yaw - MathF.PI * 2 : yaw;
     }
 
     /// <summary>Count-prefixed u16 list (loadouts). A null array writes as empty.</summary>

@@ -61,7 +61,7 @@ public sealed class AccountApi : IDisposable
 				// Only a non-empty server message replaces the status-code text; an unreadable or
 				// empty error body keeps "said 401." and so on.
 				if (err?.Error is { Length: > 0 } message)
-					error = err.Error;
+					error = message;
 			}
 			catch { }
 			// Applied after the body is read, so a 429 always shows this text, whatever the server

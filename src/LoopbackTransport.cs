@@ -172,7 +172,10 @@ public sealed class LoopbackServer : IServerTransport
         {
             bool underWay;
             lock (_hub.Lock)
-                if (underWay = _hub.ToServer.Exists(p => p.Conn == id)) _hub.PendingDisconnects.Enqueue((id, reason));
+            {
+                underWay = _hub.ToServer.Exists(p => p.Conn == id);
+                if (underWay) _hub.PendingDisconnects.Enqueue((id, reason));
+            }
             if (!underWay) Disconnected?.Invoke(id, reason);
         }
     }
